@@ -72,6 +72,16 @@ namespace WordEquationTools {
             IWin32Window owner = (word != null && word.Documents.Count > 0) ? Owner() : null;
             MessageBox.Show(owner, text, "公式排版", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
+        void AttachEvents() {
+            if (events != null) return;
+            events = (W.ApplicationEvents4_Event)word;
+            events.DocumentBeforeSave += BeforeSave; events.WindowSelectionChange += SelectionChanged;
+            numberRefresh = new Timer { Interval = 1000 }; numberRefresh.Tick += RefreshAfterSelectionChange;
+        }
+        void DetachEvents() {
+            if (events != null) { events.DocumentBeforeSave -= BeforeSave; events.WindowSelectionChange -= SelectionChanged; events = null; }
+            if (numberRefresh != null) { numberRefresh.Dispose(); numberRefresh = null; }
+        }
         void BeforeSave(W.Document doc, ref bool saveAsUI, ref bool cancel) {
             if (updating) return; updating = true;
             try { try { Equation.UpdateNumbers(doc); } catch (COMException) { } } finally { updating = false; }
@@ -98,6 +108,13 @@ namespace WordEquationTools {
         internal WordWindow(IntPtr handle) { Handle = handle; }
         public IntPtr Handle { get; private set; }
     }
+
+    enum Editor { Word, MathType }
+    // In the order of the dialog's 栏数 list: follow the position, one column, two columns.
+    enum Layout { FollowPosition, OneColumn, TwoColumns }
+
+    // A mistake of the user's; its message is shown as it is.
+    sealed class InputException : Exception { internal InputException(string message) : base(message) { } }
 
     // Equation options, validated when constructed.
     sealed class EquationOptions {
@@ -174,6 +191,36 @@ namespace WordEquationTools {
             if (code[4] != @"\r" || !Int32.TryParse(code[5], Globalization.NumberStyles.None, CI.InvariantCulture, out value) || value < 1 || value > 999999)
                 return false;
             restart = value; return true;
+        }
+
+        // Gives the equation a paragraph of its own at the cursor and returns that paragraph's range.
+        internal static Word.Range Insert(Word.Application word, Word.Document doc, Word.Range location,
+            EquationOptions options, XElement equation) {
+            Word.Range paragraph = ValidateSelection(doc, location);
+            string token = NewToken(), mathType = options.Editor == Editor.MathType ? NewToken() : null;
+            if (equation == null) equation = mathType != null ? TextRun(mathType) : XmlMath.FromLatex(options.Latex, options.Size);
+            int at = location.Start, start = paragraph.Start, end = paragraph.End - 1;
+            if (String.IsNullOrWhiteSpace(doc.Range(start, end).Text)) { doc.Range(start, end).Text = token; at = start; }
+            else { doc.Range(at, at).Text = (at > start ? "\r" : "") + token + (at < end ? "\r" : ""); if (at > start) at++; }
+            Word.Range found = FindToken(doc, token, at);
+            int columns = (int)options.Layout;
+            if (columns > 0 && found.Sections[1].PageSetup.TextColumns.Count != columns) {
+                Word.Range own = found.Paragraphs[1].Range;
+                object type = Word.WdBreakType.wdSectionBreakContinuous;
+                if (own.End < doc.Content.End) doc.Range(own.End, own.End).InsertBreak(ref type);
+                if (own.Start > 0) { doc.Range(own.Start, own.Start).InsertBreak(ref type); at++; }
+                found = FindToken(doc, token, at);
+                found.Sections[1].PageSetup.TextColumns.SetCount(columns);
+            }
+            at = found.Start;
+            found.InsertXML(BuildFragment(equation, options));
+            if (mathType != null) {
+                MathTypeEditor.Open(word, FindToken(doc, mathType, at + 1));
+                if (!options.PreserveMathTypeSize)
+                    foreach (Word.InlineShape shape in doc.Range(at, at).Paragraphs[1].Range.InlineShapes)
+                        if (MathTypeEditor.IsEmbeddedEquation(shape)) MathTypeEditor.SetDisplayedSize(shape, options.Size);
+            }
+            return doc.Range(at, at).Paragraphs[1].Range;
         }
 
         static string NewToken() { return "WordEq" + Guid.NewGuid().ToString("N"); }
@@ -272,6 +319,115 @@ namespace WordEquationTools {
             Microsoft.Office.Core.MsoTriState lock0 = shape.LockAspectRatio;
             shape.LockAspectRatio = Microsoft.Office.Core.MsoTriState.msoFalse;
             try { shape.Width = width; shape.Height = height; } finally { shape.LockAspectRatio = lock0; }
+        }
+    }
+
+    // LaTeX to Office Math: an m:oMath whose runs are in Cambria Math at the chosen size, in half-points.
+    static class XmlMath {
+        internal static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+        internal static readonly XNamespace M = "http://schemas.openxmlformats.org/officeDocument/2006/math";
+        static readonly string[] Functions = { "sin", "cos", "tan", "cot", "sec", "csc", "arcsin", "arccos", "arctan",
+            "sinh", "cosh", "tanh", "log", "ln", "lg", "exp", "lim", "max", "min", "sup", "inf", "det", "gcd", "dim", "ker", "arg", "deg" };
+        static readonly System.Collections.Generic.Dictionary<string, string> Symbols = Pairs(
+            "alpha α beta β gamma γ delta δ epsilon ϵ varepsilon ε zeta ζ eta η theta θ vartheta ϑ iota ι kappa κ lambda λ " +
+            "mu μ nu ν xi ξ pi π varpi ϖ rho ρ varrho ϱ sigma σ varsigma ς tau τ upsilon υ phi ϕ varphi φ chi χ psi ψ omega ω " +
+            "Gamma Γ Delta Δ Theta Θ Lambda Λ Xi Ξ Pi Π Sigma Σ Upsilon Υ Phi Φ Psi Ψ Omega Ω " +
+            "pm ± mp ∓ times × div ÷ cdot ⋅ ast ∗ circ ∘ bullet ∙ cup ∪ cap ∩ wedge ∧ vee ∨ oplus ⊕ otimes ⊗ " +
+            "sum ∑ prod ∏ int ∫ iint ∬ oint ∮ partial ∂ nabla ∇ infty ∞ forall ∀ exists ∃ neg ¬ emptyset ∅ angle ∠ " +
+            "prime ′ ldots … cdots ⋯ vdots ⋮ ddots ⋱ leq ≤ le ≤ geq ≥ ge ≥ neq ≠ ne ≠ approx ≈ equiv ≡ sim ∼ simeq ≃ " +
+            "cong ≅ propto ∝ ll ≪ gg ≫ in ∈ notin ∉ ni ∋ subset ⊂ supset ⊃ subseteq ⊆ supseteq ⊇ perp ⊥ parallel ∥ mid ∣ " +
+            "to → rightarrow → leftarrow ← gets ← leftrightarrow ↔ Rightarrow ⇒ Leftarrow ⇐ Leftrightarrow ⇔ iff ⇔ " +
+            "implies ⇒ mapsto ↦ uparrow ↑ downarrow ↓ quad \u2003 qquad \u2003\u2003 , \u2009 : \u205F ; \u2005 " +
+            "{ { } } % % # # & & _ _ $ $ | ‖");
+
+        static System.Collections.Generic.Dictionary<string, string> Pairs(string text) {
+            string[] items = text.Split(' ');
+            var result = new System.Collections.Generic.Dictionary<string, string> { { " ", " " }, { "!", "" } };
+            for (int i = 0; i + 1 < items.Length; i += 2) result[items[i]] = items[i + 1];
+            return result;
+        }
+
+        internal static XElement FromLatex(string latex, decimal size) {
+            if (String.IsNullOrWhiteSpace(latex)) throw new InputException("请先输入 LaTeX 公式。");
+            int at = 0;
+            XElement math = new XElement(M + "oMath", Sequence(latex, ref at, size, false));
+            if (at < latex.Length) throw Unbalanced();
+            return math;
+        }
+
+        static InputException Unbalanced() { return new InputException("公式中的括号不配对，请检查 { } 与 [ ]。"); }
+
+        static System.Collections.Generic.List<XElement> Sequence(string text, ref int at, decimal size, bool bracket) {
+            var items = new System.Collections.Generic.List<XElement>();
+            while (true) {
+                while (at < text.Length && char.IsWhiteSpace(text[at])) at++;
+                if (at >= text.Length || text[at] == '}' || (bracket && text[at] == ']')) return items;
+                XElement[] body = text[at] == '^' || text[at] == '_' ? new XElement[0] : Atom(text, ref at, size);
+                items.AddRange(Scripts(body, text, ref at, size));
+            }
+        }
+
+        static XElement[] Atom(string text, ref int at, decimal size) {
+            char c = text[at++];
+            if (c == '{') {
+                XElement[] group = Sequence(text, ref at, size, false).ToArray();
+                if (at >= text.Length) throw Unbalanced();
+                at++; return group;
+            }
+            if (c != '\\') return new[] { Run(c.ToString(), size, false) };
+            int start = at;
+            while (at < text.Length && text[at] < 128 && char.IsLetter(text[at])) at++;
+            if (at == start && at < text.Length) at++;
+            string name = text.Substring(start, at - start), symbol;
+            if (name == "frac") return new[] { new XElement(M + "f", new XElement(M + "num", Argument(text, ref at, size, @"\frac")),
+                new XElement(M + "den", Argument(text, ref at, size, @"\frac"))) };
+            if (name == "sqrt") {
+                while (at < text.Length && char.IsWhiteSpace(text[at])) at++;
+                XElement[] degree = null;
+                if (at < text.Length && text[at] == '[') {
+                    at++; degree = Sequence(text, ref at, size, true).ToArray();
+                    if (at >= text.Length || text[at] != ']') throw Unbalanced();
+                    at++;
+                }
+                return new[] { new XElement(M + "rad",
+                    degree == null ? new XElement(M + "radPr", new XElement(M + "degHide", new XAttribute(M + "val", "1"))) : null,
+                    new XElement(M + "deg", degree), new XElement(M + "e", Argument(text, ref at, size, @"\sqrt"))) };
+            }
+            if (Functions.Contains(name)) return new[] { Run(name, size, true) };
+            if (Symbols.TryGetValue(name, out symbol)) return symbol.Length == 0 ? new XElement[0] : new[] { Run(symbol, size, false) };
+            throw new InputException("无法识别 LaTeX 命令 \\" + name + "。");
+        }
+
+        static XElement[] Argument(string text, ref int at, decimal size, string command) {
+            while (at < text.Length && char.IsWhiteSpace(text[at])) at++;
+            if (at >= text.Length || "}^_".IndexOf(text[at]) >= 0) throw new InputException(command + " 后缺少内容。");
+            return Atom(text, ref at, size);
+        }
+
+        // Takes the ^ and _ that follow a base, both on one base too.
+        static XElement[] Scripts(XElement[] body, string text, ref int at, decimal size) {
+            XElement sub = null, sup = null;
+            while (true) {
+                int next = at;
+                while (next < text.Length && char.IsWhiteSpace(text[next])) next++;
+                if (next >= text.Length || (text[next] != '^' && text[next] != '_')) break;
+                bool upper = text[next] == '^';
+                if ((upper ? sup : sub) != null) throw new InputException("同一处只能有一个上标和一个下标，请用 { } 分组。");
+                at = next + 1;
+                XElement script = new XElement(M + (upper ? "sup" : "sub"), Argument(text, ref at, size, text[next].ToString()));
+                if (upper) sup = script; else sub = script;
+            }
+            if (sub == null && sup == null) return body;
+            return new[] { new XElement(M + (sub == null ? "sSup" : sup == null ? "sSub" : "sSubSup"), new XElement(M + "e", body), sub, sup) };
+        }
+
+        static XElement Run(string text, decimal size, bool upright) {
+            string half = ((int)(size * 2)).ToString(CI.InvariantCulture);
+            return new XElement(M + "r",
+                upright ? new XElement(M + "rPr", new XElement(M + "sty", new XAttribute(M + "val", "p"))) : null,
+                new XElement(W + "rPr", new XElement(W + "rFonts", new XAttribute(W + "ascii", "Cambria Math"), new XAttribute(W + "hAnsi", "Cambria Math")),
+                    new XElement(W + "sz", new XAttribute(W + "val", half)), new XElement(W + "szCs", new XAttribute(W + "val", half))),
+                new XElement(M + "t", new XAttribute(XNamespace.Xml + "space", "preserve"), text));
         }
     }
 }
