@@ -12,8 +12,8 @@ using System.Text;
 using System.Xml.Linq;
 
 namespace Extensibility {
-    public enum ext_ConnectMode { ext_cm_AfterStartup = 0, ext_cm_Startup = 1 }
-    public enum ext_DisconnectMode { ext_dm_HostShutdown = 0, ext_dm_UserClosed = 1 }
+    public enum ext_ConnectMode { ext_cm_Startup = 1 }
+    public enum ext_DisconnectMode { ext_dm_HostShutdown = 0 }
     public interface IDTExtensibility2 {
         void OnConnection(object Application, ext_ConnectMode ConnectMode, object AddInInst, ref Array custom);
         void OnDisconnection(ext_DisconnectMode RemoveMode, ref Array custom);
