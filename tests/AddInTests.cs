@@ -76,6 +76,12 @@ public class AddInTests {
         Assert.Equal("前文\r中\r\f" + line.Text + "\f后\r", doc.Content.Text);
         Assert.Equal(new[] { 1, 2, 1 }, new[] { 0, line.Start, doc.Content.End - 1 }
             .Select(at => doc.Range(at, at).Sections[1].PageSetup.TextColumns.Count));
+        var table = new W.Document(word, "格\x07后");
+        W.Range footnote = table.Range(3, 3);
+        footnote.StoryType = W.WdStoryType.wdFootnotesStory;
+        foreach (W.Range outside in new[] { table.Range(0, 1), footnote })
+            Assert.Throws<InputException>(() => Equation.Insert(word, table, outside, options, null));
+        Assert.Equal("格\x07后\r", table.Content.Text);
     }
 
     [Fact]

@@ -157,7 +157,7 @@ namespace WordEquationTools {
         internal static Word.Range ValidateSelection(Word.Document doc, Word.Range location) {
             if (doc.ReadOnly || doc.ProtectionType != Word.WdProtectionType.wdNoProtection)
                 throw new InputException("请打开可编辑的 Word 文档。");
-            if (location.Start == location.End && location.StoryType == Word.WdStoryType.wdMainTextStory &&
+            if (location.StoryType != Word.WdStoryType.wdMainTextStory ||
                  (bool)location.Information[Word.WdInformation.wdWithInTable])
                 throw new InputException("请把光标放在正文的独立段落里。" );
             if ((bool)location.Information[Word.WdInformation.wdInContentControl])

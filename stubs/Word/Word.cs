@@ -31,7 +31,7 @@ namespace Microsoft.Office.Core {
 
 namespace Microsoft.Office.Interop.Word {
     public enum WdProtectionType { wdNoProtection = -1 }
-    public enum WdStoryType { wdMainTextStory = 1 }
+    public enum WdStoryType { wdMainTextStory = 1, wdFootnotesStory = 2 }
     public enum WdInformation { wdWithInTable = 12, wdInContentControl = 46 }
     public enum WdFieldType { wdFieldEmpty = -1, wdFieldSequence = 12 }
     public enum WdFindWrap { wdFindStop = 0 }
@@ -148,10 +148,15 @@ namespace Microsoft.Office.Interop.Word {
             set { Doc.Replace(Start, End, value, null, null); End = Start + value.Length; }
         }
         public Range Duplicate { get { return new Range(Doc, Start, End); } }
-        public WdStoryType StoryType { get { return WdStoryType.wdMainTextStory; } }
-        // The model has no tables or content controls.
+        // The model's text is the body; a range placed in another story says so here.
+        public WdStoryType StoryType { get; set; } = WdStoryType.wdMainTextStory;
+        // The model has no content controls; a table cell is one paragraph ended by \x07, its end-of-cell mark.
         public Dictionary<WdInformation, object> Information {
-            get { return new Dictionary<WdInformation, object> { { WdInformation.wdWithInTable, false }, { WdInformation.wdInContentControl, false } }; }
+            get {
+                int mark = Doc.Boundary(Start, 1, "\r\f\x07");
+                bool inTable = mark < Doc.Text.Length && Doc.Text[mark] == '\x07';
+                return new Dictionary<WdInformation, object> { { WdInformation.wdWithInTable, inTable }, { WdInformation.wdInContentControl, false } };
+            }
         }
         public Font Font { get { return new Font(this); } }
         public Find Find { get { return new Find(this); } }
