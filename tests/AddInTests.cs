@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using WordEquationTools;
 using Xunit;
-using W = Microsoft.Office.Interop.Word;
+using Word = Microsoft.Office.Interop.Word;
 
 public class AddInTests {
     const string Seq = " SEQ WordEquationToolsNumber \\* ARABIC ";
@@ -13,8 +13,8 @@ public class AddInTests {
 
     [Fact]
     public void DialogInsertsNumberedEquationAndStaysOpenOnMistakes() {
-        var word = new W.Application();
-        var doc = new W.Document(word, "前文\r\r后文");
+        var word = new Word.Application();
+        var doc = new Word.Document(word, "前文\r\r后文");
         using (var dialog = new EquationDialog(word, doc, doc.Range(3, 3), 12, Editor.Word, "({n})", 1)) {
             dialog.Show();
             Find<TextBox>(dialog, "Latex").Text = @"\frac{a}{b} + \sqrt[3]{x} = x_i^2";
@@ -35,8 +35,8 @@ public class AddInTests {
 
     [Fact]
     public void ExampleFillsAnEmptyBoxAndSnippetsWrapTheSelection() {
-        var word = new W.Application();
-        var doc = new W.Document(word, "");
+        var word = new Word.Application();
+        var doc = new Word.Document(word, "");
         using (var dialog = new EquationDialog(word, doc, doc.Range(0, 0), 12, Editor.Word, "({n})", 1)) {
             dialog.Show();
             TextBox latex = Find<TextBox>(dialog, "Latex");
@@ -55,38 +55,38 @@ public class AddInTests {
 
     [Fact]
     public void MathTypeObjectIsScaledToTheChosenSize() {
-        var word = new W.Application();
+        var word = new Word.Application();
         Assert.Throws<InputException>(() => MathTypeEditor.EnsureAvailable(word));
-        word.AddIns.Add(new W.AddIn { Name = "MathType Commands 2016.dotm", Installed = true });
-        var doc = new W.Document(word, "");
+        word.AddIns.Add(new Word.AddIn { Name = "MathType Commands 2016.dotm", Installed = true });
+        var doc = new Word.Document(word, "");
         var options = new EquationOptions("", 18, Layout.FollowPosition, "({n})", "", Editor.MathType, false);
-        W.Range line = Equation.Insert(word, doc, doc.Range(0, 0), options, null);
+        Word.Range line = Equation.Insert(word, doc, doc.Range(0, 0), options, null);
         Assert.StartsWith("\t\x01\t(", line.Text);
-        W.InlineShape shape = line.InlineShapes[1];
+        Word.InlineShape shape = line.InlineShapes[1];
         Assert.Equal(new[] { 108f, 27f }, new[] { shape.Width, shape.Height });
         Assert.Equal(Microsoft.Office.Core.MsoTriState.msoTrue, shape.LockAspectRatio);
     }
 
     [Fact]
     public void TwoColumnsGetASectionOfTheirOwn() {
-        var word = new W.Application();
-        var doc = new W.Document(word, "前文\r中后");
+        var word = new Word.Application();
+        var doc = new Word.Document(word, "前文\r中后");
         var options = new EquationOptions("x", 12, Layout.TwoColumns, "({n})", "");
-        W.Range line = Equation.Insert(word, doc, doc.Range(4, 4), options, null);
+        Word.Range line = Equation.Insert(word, doc, doc.Range(4, 4), options, null);
         Assert.Equal("前文\r中\r\f" + line.Text + "\f后\r", doc.Content.Text);
         Assert.Equal(new[] { 1, 2, 1 }, new[] { 0, line.Start, doc.Content.End - 1 }
             .Select(at => doc.Range(at, at).Sections[1].PageSetup.TextColumns.Count));
-        var table = new W.Document(word, "格\x07后");
-        W.Range footnote = table.Range(3, 3);
-        footnote.StoryType = W.WdStoryType.wdFootnotesStory;
-        foreach (W.Range outside in new[] { table.Range(0, 1), footnote })
+        var table = new Word.Document(word, "格\x07后");
+        Word.Range footnote = table.Range(3, 3);
+        footnote.StoryType = Word.WdStoryType.wdFootnotesStory;
+        foreach (Word.Range outside in new[] { table.Range(0, 1), footnote })
             Assert.Throws<InputException>(() => Equation.Insert(word, table, outside, options, null));
         Assert.Equal("格\x07后\r", table.Content.Text);
     }
 
     [Fact]
     public void UpdateNumbersRenumbersOnlyTheAddInsUnlockedFields() {
-        var doc = new W.Document(new W.Application(), Field(Seq, "7") + "\r" + Field(" SEQ Figure \\* ARABIC ", "9") + "\r" +
+        var doc = new Word.Document(new Word.Application(), Field(Seq, "7") + "\r" + Field(" SEQ Figure \\* ARABIC ", "9") + "\r" +
             Field(Seq, "1") + Field(Seq + "\\r 10 ", "1") + Field(Seq, "1") + Field(Seq, "1"));
         doc.Content.Fields[6].Locked = true;
         Assert.Equal(5, Equation.UpdateNumbers(doc));
@@ -95,9 +95,9 @@ public class AddInTests {
 
     [Fact]
     public void NumbersFollowSavesAndSelectionMovesOnlyWhileConnected() {
-        var word = new W.Application();
-        var doc = new W.Document(word, Field(Seq, "5"));
-        W.Range result = doc.Content.Fields[1].Result;
+        var word = new Word.Application();
+        var doc = new Word.Document(word, Field(Seq, "5"));
+        Word.Range result = doc.Content.Fields[1].Result;
         var addIn = new Connect();
         Array custom = new object[0];
         addIn.OnConnection(word, Extensibility.ext_ConnectMode.ext_cm_Startup, null, ref custom);

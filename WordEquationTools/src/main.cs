@@ -2,10 +2,8 @@ using System;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
-using System.Drawing;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
-using W = Microsoft.Office.Interop.Word;
 using Word = Microsoft.Office.Interop.Word;
 using CI = System.Globalization.CultureInfo;
 using Globalization = System.Globalization;
@@ -14,15 +12,15 @@ namespace WordEquationTools {
     [ComVisible(true), Guid("846B61EB-DF9D-4E60-BDB9-4D57AF1B4E18"),
      ProgId("WordEquationTools.Connect"), ClassInterface(ClassInterfaceType.AutoDispatch)]
     public sealed partial class Connect : Extensibility.IDTExtensibility2, Microsoft.Office.Core.IRibbonExtensibility {
-        W.Application word;
-        W.ApplicationEvents4_Event events;
+        Word.Application word;
+        Word.ApplicationEvents4_Event events;
         Timer numberRefresh;
         bool updating;
         decimal size = 12;
         string pattern = "({n})";
         Editor editor = Editor.Word;
         public void OnConnection(object application, Extensibility.ext_ConnectMode mode,
-            object addIn, ref Array custom) { word = (W.Application)application; AttachEvents(); }
+            object addIn, ref Array custom) { word = (Word.Application)application; AttachEvents(); }
         public void OnDisconnection(Extensibility.ext_DisconnectMode mode, ref Array custom) {
             DetachEvents(); word = null;
         }
@@ -37,9 +35,9 @@ namespace WordEquationTools {
 
         public void InsertEquation(Microsoft.Office.Core.IRibbonControl control) {
             try {
-                W.Document doc = ActiveDocument();
-                W.Range location = word.Selection.Range.Duplicate;
-                W.Range target = Equation.ValidateSelection(doc, location);
+                Word.Document doc = ActiveDocument();
+                Word.Range location = word.Selection.Range.Duplicate;
+                Word.Range target = Equation.ValidateSelection(doc, location);
                 EquationOptions options = null;
                 using (var dlg = new EquationDialog(word, doc, location, size, editor, pattern,
                     target.Sections[1].PageSetup.TextColumns.Count)) {
@@ -63,7 +61,7 @@ namespace WordEquationTools {
             catch (COMException) { ShowMessage("Word 当前无法刷新公式编号。"); }
         }
 
-        W.Document ActiveDocument() {
+        Word.Document ActiveDocument() {
             if (word == null || word.Documents.Count == 0) throw new InputException("请先打开一个可编辑的 Word 文档。");
             return word.ActiveDocument;
         }
@@ -74,7 +72,7 @@ namespace WordEquationTools {
         }
         void AttachEvents() {
             if (events != null) return;
-            events = (W.ApplicationEvents4_Event)word;
+            events = (Word.ApplicationEvents4_Event)word;
             events.DocumentBeforeSave += BeforeSave; events.WindowSelectionChange += SelectionChanged;
             numberRefresh = new Timer { Interval = 1000 }; numberRefresh.Tick += RefreshAfterSelectionChange;
         }
@@ -82,11 +80,11 @@ namespace WordEquationTools {
             if (events != null) { events.DocumentBeforeSave -= BeforeSave; events.WindowSelectionChange -= SelectionChanged; events = null; }
             if (numberRefresh != null) { numberRefresh.Dispose(); numberRefresh = null; }
         }
-        void BeforeSave(W.Document doc, ref bool saveAsUI, ref bool cancel) {
+        void BeforeSave(Word.Document doc, ref bool saveAsUI, ref bool cancel) {
             if (updating) return; updating = true;
             try { try { Equation.UpdateNumbers(doc); } catch (COMException) { } } finally { updating = false; }
         }
-        void SelectionChanged(W.Selection selection) {
+        void SelectionChanged(Word.Selection selection) {
             if (numberRefresh == null || updating) return;
             numberRefresh.Stop(); numberRefresh.Start();
         }
@@ -96,7 +94,7 @@ namespace WordEquationTools {
             updating = true;
             try {
                 if (word.Documents.Count > 0) {
-                    W.Document doc = word.ActiveDocument;
+                    Word.Document doc = word.ActiveDocument;
                     if (!doc.Saved) Equation.UpdateNumbers(doc);
                 }
             } catch (COMException) { } finally { updating = false; }
@@ -275,14 +273,14 @@ namespace WordEquationTools {
         const string Template = "MathType Commands 2016.dotm";
         const string InlineCommand = "'" + Template + "'!MTCommand_InsertInlineEqn";
 
-        internal static void EnsureAvailable(W.Application app) {
-            foreach (W.AddIn addIn in app.AddIns)
+        internal static void EnsureAvailable(Word.Application app) {
+            foreach (Word.AddIn addIn in app.AddIns)
                 if (addIn.Installed && String.Equals(addIn.Name, Template, StringComparison.OrdinalIgnoreCase) &&
                     Type.GetTypeFromProgID("Equation.DSMT4", false) != null) return;
             throw new InputException("请先在 Word 中启用可用的 MathType 7 桌面版加载项。");
         }
 
-        internal static void Open(W.Application app, W.Range at) {
+        internal static void Open(Word.Application app, Word.Range at) {
             at.Select();
             try {
                 app.Run(InlineCommand);
@@ -291,8 +289,8 @@ namespace WordEquationTools {
             }
         }
 
-        internal static bool IsEmbeddedEquation(W.InlineShape shape) {
-            return shape.Type == W.WdInlineShapeType.wdInlineShapeEmbeddedOLEObject &&
+        internal static bool IsEmbeddedEquation(Word.InlineShape shape) {
+            return shape.Type == Word.WdInlineShapeType.wdInlineShapeEmbeddedOLEObject &&
                    String.Equals(shape.OLEFormat.ProgID, "Equation.DSMT4", StringComparison.OrdinalIgnoreCase);
         }
 
@@ -313,7 +311,7 @@ namespace WordEquationTools {
         }
 
         // Unlock the aspect ratio so that setting one dimension does not drag the other.
-        internal static void SetDisplayedSize(W.InlineShape shape, decimal points) {
+        internal static void SetDisplayedSize(Word.InlineShape shape, decimal points) {
             float scale = DisplayScale(points);
             float width = shape.Width * scale, height = shape.Height * scale;
             Microsoft.Office.Core.MsoTriState lock0 = shape.LockAspectRatio;

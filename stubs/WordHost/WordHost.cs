@@ -10,7 +10,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Microsoft.Win32;
-using W = Microsoft.Office.Interop.Word;
+using Word = Microsoft.Office.Interop.Word;
 
 namespace WordHost {
     sealed class RibbonControl : Microsoft.Office.Core.IRibbonControl {
@@ -20,8 +20,8 @@ namespace WordHost {
 
     sealed class HostWindow : Form {
         const string Marks = "\x13\x14\x15\t\f\x01", Shown = "{|}→§▣";
-        readonly W.Application word = new W.Application();
-        readonly W.Document doc;
+        readonly Word.Application word = new Word.Application();
+        readonly Word.Document doc;
         readonly string path;
         readonly List<Extensibility.IDTExtensibility2> addIns = new List<Extensibility.IDTExtensibility2>();
         readonly FlowLayoutPanel ribbon = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
@@ -39,7 +39,7 @@ namespace WordHost {
 
         HostWindow(string path) {
             this.path = path;
-            doc = new W.Document(word, path == null ? "" : File.ReadAllText(path).Replace("\r\n", "\r").Replace('\n', '\r'));
+            doc = new Word.Document(word, path == null ? "" : File.ReadAllText(path).Replace("\r\n", "\r").Replace('\n', '\r'));
             Text = (path == null ? "文档1" : Path.GetFileName(path)) + " - Word（替身）";
             Width = 900; Height = 600;
             Controls.Add(view); Controls.Add(ribbon); Controls.Add(status);
@@ -111,7 +111,7 @@ namespace WordHost {
 
         void Show(bool caret) {
             string text = doc.Content.Text, shown = String.Concat(text.Select(Mapped));
-            W.Range selection = word.Selection.Range;
+            Word.Range selection = word.Selection.Range;
             if (view.Text != shown) { view.Text = shown; caret = true; }
             if (caret) view.Select(Display(text, selection.Start), Display(text, selection.End) - Display(text, selection.Start));
             status.Text = notice + "本节 " + selection.Sections[1].PageSetup.TextColumns.Count + " 栏" + (doc.Saved ? "" : " · 未保存");
@@ -120,7 +120,7 @@ namespace WordHost {
         void Follow() {
             string text = doc.Content.Text;
             int start = Position(text, view.SelectionStart), end = Position(text, view.SelectionStart + view.SelectionLength);
-            W.Range selection = word.Selection.Range;
+            Word.Range selection = word.Selection.Range;
             if (start != selection.Start || end != selection.End) doc.Range(start, end).Select();
         }
     }
