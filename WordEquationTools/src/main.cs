@@ -226,10 +226,10 @@ namespace WordEquationTools {
         static Word.Range FindToken(Word.Document doc, string token, int near) {
             Word.Range range = doc.Range(Math.Max(0, near - 2), Math.Min(doc.Content.End, near + token.Length + 8));
             Word.Find find = range.Find;
-            object needle = token, yes = true, no = false, @stop = Word.WdFindWrap.wdFindStop,
+            object needle = token, yes = true, no = false, stop = Word.WdFindWrap.wdFindStop,
                 missing = System.Reflection.Missing.Value;
             if (!find.Execute(ref needle, ref yes, ref no, ref no, ref no, ref no,
-                              ref yes, ref @stop, ref no, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing))
+                              ref yes, ref stop, ref no, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing))
                 throw new InvalidOperationException("The equation insertion position could not be recovered.");
             return range;
         }
@@ -314,9 +314,9 @@ namespace WordEquationTools {
         internal static void SetDisplayedSize(Word.InlineShape shape, decimal points) {
             float scale = DisplayScale(points);
             float width = shape.Width * scale, height = shape.Height * scale;
-            Microsoft.Office.Core.MsoTriState lock0 = shape.LockAspectRatio;
+            Microsoft.Office.Core.MsoTriState previousLock = shape.LockAspectRatio;
             shape.LockAspectRatio = Microsoft.Office.Core.MsoTriState.msoFalse;
-            try { shape.Width = width; shape.Height = height; } finally { shape.LockAspectRatio = lock0; }
+            try { shape.Width = width; shape.Height = height; } finally { shape.LockAspectRatio = previousLock; }
         }
     }
 

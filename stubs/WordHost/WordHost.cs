@@ -19,7 +19,7 @@ namespace WordHost {
     }
 
     sealed class HostWindow : Form {
-        const string Marks = "\x13\x14\x15\t\f\x01", Shown = "{|}→§▣";
+        const string Marks = "\x13\x14\x15\t\f\x01", MarkSigns = "{|}→§▣";
         readonly Word.Application word = new Word.Application();
         readonly Word.Document doc;
         readonly string path;
@@ -101,7 +101,7 @@ namespace WordHost {
         }
 
         // The text shows a paragraph a line, a field as {code|result}, a tab as →, a section break as §, an inline shape as ▣.
-        static string Mapped(char c) { return c == '\r' ? "\r\n" : c == '\f' ? "§\r\n" : Marks.IndexOf(c) >= 0 ? Shown[Marks.IndexOf(c)].ToString() : c.ToString(); }
+        static string Mapped(char c) { return c == '\r' ? "\r\n" : c == '\f' ? "§\r\n" : Marks.IndexOf(c) >= 0 ? MarkSigns[Marks.IndexOf(c)].ToString() : c.ToString(); }
         static int Display(string text, int position) { return text.Take(position).Sum(c => Mapped(c).Length); }
         static int Position(string text, int display) {
             int position = 0;
