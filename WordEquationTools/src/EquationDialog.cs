@@ -354,9 +354,7 @@ namespace WordEquationTools
 
                 Word.Range inserted = Equation.Insert(word, doc, location, options, null);
                 int cursor = Math.Min(inserted.End - 1, doc.Content.End - 1);
-                object start = cursor;
-                object end = cursor;
-                doc.Range(ref start, ref end).Select();
+                doc.Range(cursor, cursor).Select();
                 DialogResult = DialogResult.OK;
             }
             catch (InputException error)

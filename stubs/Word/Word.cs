@@ -99,7 +99,6 @@ namespace Microsoft.Office.Interop.Word {
         public WdProtectionType ProtectionType { get { return WdProtectionType.wdNoProtection; } }
         public Range Content { get { return new Range(this, 0, Text.Length); } }
         public Range Range(int Start, int End) { return new Range(this, Math.Max(0, Start), Math.Min(Text.Length, End)); }
-        public Range Range(ref object Start, ref object End) { return Range((int)Start, (int)End); }
         public void Save() { if (App.BeforeSave(this)) Saved = true; }
 
         internal void Replace(int start, int end, string value, float[] sizes, InlineShape shape) {
