@@ -14,9 +14,9 @@ namespace WordEquationTools {
         const string ProgId = "WordEquationTools.Connect";
         const string Clsid = "{846B61EB-DF9D-4E60-BDB9-4D57AF1B4E18}";
         const string ClassName="WordEquationTools.Connect";
-        const string ComClass=@"Software\Classes\CLSID\{846B61EB-DF9D-4E60-BDB9-4D57AF1B4E18}";
-        const string ComProgram=@"Software\Classes\WordEquationTools.Connect";
-        const string WordRegistration=@"Software\Microsoft\Office\Word\Addins\WordEquationTools.Connect";
+        const string ComClass=@"Software\Classes\CLSID\"+Clsid;
+        const string ComProgram=@"Software\Classes\"+ProgId;
+        const string WordRegistration=@"Software\Microsoft\Office\Word\Addins\"+ProgId;
         const string WordAppPath=@"Software\Microsoft\Windows\CurrentVersion\App Paths\Winword.exe";
         [STAThread]
         static int Main(string[] args) {
@@ -54,9 +54,9 @@ namespace WordEquationTools {
             return Environment.Is64BitOperatingSystem?new[]{RegistryView.Registry64,RegistryView.Registry32}:new[]{RegistryView.Registry32};
         }
         static DialogResult ChooseAction() {
-            using(Form form=new Form()) using(var emphasis=new Font("Microsoft YaHei UI",10F)) {
+            using(Form form=new Form()) using(var font=new Font("Microsoft YaHei UI",10F)) {
                 form.Text="Word 公式排版插件";
-                form.Font=emphasis;
+                form.Font=font;
                 form.StartPosition=FormStartPosition.CenterScreen;
                 form.AutoScaleMode=AutoScaleMode.Font;
                 form.FormBorderStyle=FormBorderStyle.FixedDialog;
@@ -119,7 +119,7 @@ namespace WordEquationTools {
             foreach(RegistryView view in Views()){
                 using(RegistryKey root=RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,view))
                 using(RegistryKey add=root.OpenSubKey(WordRegistration))
-                using(RegistryKey com=root.OpenSubKey(@"Software\Classes\CLSID\{846B61EB-DF9D-4E60-BDB9-4D57AF1B4E18}\InprocServer32")){
+                using(RegistryKey com=root.OpenSubKey(ComClass+@"\InprocServer32")){
                     string codeBase=com==null?null:com.GetValue("CodeBase") as string;
                     Uri uri;bool present=Uri.TryCreate(codeBase,UriKind.Absolute,out uri)&&uri.IsFile&&File.Exists(uri.LocalPath);
                     text.Append(view==RegistryView.Registry32?"32 位：":"64 位：");
@@ -147,15 +147,15 @@ namespace WordEquationTools {
                 string temporary=Path.Combine(folder,Guid.NewGuid().ToString("N")+".tmp");
                 try{File.WriteAllBytes(temporary,embedded);File.Move(temporary,destination);}finally{if(File.Exists(temporary))File.Delete(temporary);}
             }
-            string left;using(SHA256 sha=SHA256.Create())using(var file=File.OpenRead(destination))left=BitConverter.ToString(sha.ComputeHash(file)).Replace("-","");
-            if(!String.Equals(left,hash,StringComparison.Ordinal))throw new InvalidDataException("本机插件文件与安装包不一致。");
+            string installed;using(SHA256 sha=SHA256.Create())using(var file=File.OpenRead(destination))installed=BitConverter.ToString(sha.ComputeHash(file)).Replace("-","");
+            if(!String.Equals(installed,hash,StringComparison.Ordinal))throw new InvalidDataException("本机插件文件与安装包不一致。");
             return destination;
         }
         static void Register(RegistryKey root,string library) {
             AssemblyName assembly=AssemblyName.GetAssemblyName(library);
             if(!String.Equals(assembly.Name,"WordEquationTools",StringComparison.Ordinal))throw new InvalidDataException("插件标识不匹配。");
             using(RegistryKey com=root.CreateSubKey(ComClass)) com.SetValue("",ClassName);
-            using(RegistryKey clsid=root.CreateSubKey(ComClass+@"\ProgId")) clsid.SetValue("",ClassName);
+            using(RegistryKey clsid=root.CreateSubKey(ComClass+@"\ProgId")) clsid.SetValue("",ProgId);
             using(RegistryKey program=root.CreateSubKey(ComProgram+@"\CLSID")) program.SetValue("",Clsid);
             using(RegistryKey inproc=root.CreateSubKey(ComClass+@"\InprocServer32")){
                 inproc.SetValue("","mscoree.dll");inproc.SetValue("ThreadingModel","Both");SetAssembly(inproc,assembly,library);
